@@ -16,11 +16,13 @@ namespace MapsNotSoRandom.Tests
             fx = fixture;
         }
 
-        // The game's pool: one Level per "asset name|narrative name".
+        // The game's pool: one Level per "asset name|narrative name"; then one frame, so the scan
+        // binds their settings before a test edits them.
         private static void Pool(params string[] maps)
         {
             RunManager.instance.levels = maps.Select(m => m.Split('|'))
                 .Select(p => new Level { name = p[0], NarrativeName = p.Length > 1 ? p[1] : null }).ToList();
+            MonoBehaviour.ResumeCoroutines();
         }
 
         // A player's edit: Bind of the same section and key returns the plug-in's own entry.
@@ -63,9 +65,9 @@ namespace MapsNotSoRandom.Tests
         public void PerMapSettings_WrittenForPoolAndForMapsAddedLater()
         {
             Pool("Set Harbour|Old Harbour", "Set Manor");
-            MonoBehaviour.ResumeCoroutines();
             string file = File.ReadAllText(PluginFixture.ConfigPath);
-            string harbour = file.Substring(file.IndexOf("[Set Harbour]"));
+            int start = file.IndexOf("[Set Harbour]");
+            string harbour = file.Substring(start, file.IndexOf("[Set Manor]") - start);
             foreach (string key in new[] { "Weight = 1", "Min Level = 1", "Max Level = 0", "Boost From Level = 0", "Boost Multiplier = 1" })
                 Assert.Contains(key, harbour);
             Assert.Contains("## Relative chance of 'Old Harbour' (Set Harbour) being drawn", harbour);
@@ -81,7 +83,6 @@ namespace MapsNotSoRandom.Tests
         public void SectionNames_ReplaceRejectedCharactersAndKeepNamesApart()
         {
             Pool("Odd=Name[1]", "General", "CaseMap", "casemap");
-            MonoBehaviour.ResumeCoroutines();
             string file = File.ReadAllText(PluginFixture.ConfigPath);
             Assert.Contains("[Odd_Name_1_]", file);
             Assert.Contains("[Map - General]", file);
@@ -94,7 +95,6 @@ namespace MapsNotSoRandom.Tests
         public void WeightedDraw_NeverPicksAMapOfWeightZero()
         {
             Pool("Draw A", "Draw B", "Draw C");
-            MonoBehaviour.ResumeCoroutines();
             Set("Draw A", "Weight", 0f);
             Assert.Subset(new HashSet<string> { "Draw B", "Draw C" }, Picks(0, 200));
         }
@@ -103,7 +103,6 @@ namespace MapsNotSoRandom.Tests
         public void WeightedDraw_WeightsSetTheShares()
         {
             Pool("Share A", "Share B");
-            MonoBehaviour.ResumeCoroutines();
             Set("Share B", "Weight", 3f);
             int b = Enumerable.Range(0, 2000).Count(_ => Draw() == "Share B");
             Assert.InRange(b, 1300, 1700);
@@ -113,7 +112,6 @@ namespace MapsNotSoRandom.Tests
         public void LevelLimits_FollowLevelsCompletedPlusOnePlusOffset()
         {
             Pool("Limit Early", "Limit Late");
-            MonoBehaviour.ResumeCoroutines();
             Set("Limit Early", "Max Level", 2);
             Set("Limit Late", "Min Level", 3);
             Assert.Equal(new[] { "Limit Early" }, Picks(1));
@@ -128,7 +126,6 @@ namespace MapsNotSoRandom.Tests
         public void LevelLimits_BoostMultiplierZeroTakesTheMapOutFromItsLevel()
         {
             Pool("Boost A", "Boost B");
-            MonoBehaviour.ResumeCoroutines();
             Set("Boost A", "Boost From Level", 3);
             Set("Boost A", "Boost Multiplier", 0f);
             Assert.Contains("Boost A", Picks(1));
@@ -139,7 +136,6 @@ namespace MapsNotSoRandom.Tests
         public void AvoidRepeat_NeverDrawsThePreviousMapUnlessItIsTheOnlyOne()
         {
             Pool("Repeat A", "Repeat B", "Repeat C");
-            MonoBehaviour.ResumeCoroutines();
             Set("General", "Avoid Repeating Last Map", true);
             try
             {
@@ -163,7 +159,6 @@ namespace MapsNotSoRandom.Tests
         public void DrawLog_ListsChancesAndPickOrOneLineWhenOff()
         {
             Pool("Log A", "Log B");
-            MonoBehaviour.ResumeCoroutines();
             Set("Log B", "Weight", 0f);
             string log = PluginFixture.Capture(() => Draw(1));
             Assert.Contains("Map draw for level 2 (levels completed: 1)", log);
@@ -182,7 +177,6 @@ namespace MapsNotSoRandom.Tests
         public void GamePickStays_WhenTheDrawMustNotReplaceIt()
         {
             Pool("Keep A", "Keep B");
-            MonoBehaviour.ResumeCoroutines();
             Set("Keep B", "Weight", 0f);
 
             Set("General", "Enabled", false);
