@@ -73,7 +73,7 @@ namespace MapsNotSoRandom
         /// path is taken on every later draw without searching again.
         /// </summary>
         private static bool levelCounterLookupDone;
-        private static System.Reflection.FieldInfo levelsCompletedField;
+        private static FieldInfo levelsCompletedField;
         private static bool levelCounterWarned;
 
         // ------------------------------------------------------------ startup --
