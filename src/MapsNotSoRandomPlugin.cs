@@ -228,7 +228,7 @@ namespace MapsNotSoRandom
             if (added != null)
             {
                 cfg.Save();
-                log.LogInfo("Found " + added.Count + " new map(s): " + string.Join(", ", added.ToArray()) +
+                log.LogInfo("Found " + added.Count + " new map(s): " + string.Join(", ", added) +
                             ". Their settings are now in the config file.");
             }
         }
