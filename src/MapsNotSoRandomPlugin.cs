@@ -358,7 +358,7 @@ namespace MapsNotSoRandom
 
             // Called here as well as from ScanLoop, so a map added since the last scan gets its
             // settings before this draw.
-            SyncMaps(rm);   // pick up maps added after startup, with default settings
+            SyncMaps(rm);
 
             // Level number for this draw: levels completed so far + 1, shifted by
             // the configured offset, never below 1.
